@@ -130,6 +130,39 @@ namespace FlashPlayer
         }
     }
 
+    /// <summary>
+    /// 右键菜单：开发者工具
+    /// </summary>
+    internal class DevToolsMenuHandler : CefSharp.IContextMenuHandler
+    {
+        private const CefMenuCommand ShowDevTools = CefMenuCommand.UserFirst + 1;
+        private readonly Action toggleDevTools;
+        public DevToolsMenuHandler(Action toggleDevTools)
+        {
+            this.toggleDevTools = toggleDevTools;
+        }
+
+        public void OnBeforeContextMenu(IWebBrowser browserControl, CefSharp.IBrowser browser, IFrame frame, IContextMenuParams parameters, IMenuModel model)
+        {
+            model.AddSeparator();
+            model.AddItem(ShowDevTools, "开发者工具 (F12)");
+        }
+
+        public bool OnContextMenuCommand(IWebBrowser browserControl, CefSharp.IBrowser browser, IFrame frame, IContextMenuParams parameters, CefMenuCommand commandId, CefEventFlags eventFlags)
+        {
+            if (commandId != ShowDevTools) return false;
+            toggleDevTools();
+            return true;
+        }
+
+        public void OnContextMenuDismissed(IWebBrowser browserControl, CefSharp.IBrowser browser, IFrame frame) { }
+
+        public bool RunContextMenu(IWebBrowser browserControl, CefSharp.IBrowser browser, IFrame frame, IContextMenuParams parameters, IMenuModel model, IRunContextMenuCallback callback)
+        {
+            return false;
+        }
+    }
+
     internal static class Program
     {
         [STAThread]
