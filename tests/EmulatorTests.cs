@@ -64,7 +64,6 @@ namespace Tests
         [Fact]
         public void FindReturnsTheRegisteredEmulatorOrNull()
         {
-            Assert.Null(EmulatorHelper.Find());
             using (MuMuInstall mumu = new MuMuInstall())
             {
                 EmulatorInfo em = EmulatorHelper.Find();
@@ -72,6 +71,7 @@ namespace Tests
                 Assert.EndsWith("MuMuNxMain.exe", em.Exe);
                 Assert.True(File.Exists(em.Exe));
             }
+            Assert.Null(EmulatorHelper.Find());
         }
 
         [Fact]
