@@ -41,8 +41,12 @@ namespace CefSharp
 
         public bool SetPreference(string name, object value, out string error)
         {
-            error = CanSetPreference(name) ? null : "No preference name given";
-            if (error != null) return false;
+            if (!CanSetPreference(name))
+            {
+                error = "No preference name given";
+                return false;
+            }
+            error = null;
             preferences[name] = value;
             return true;
         }
