@@ -116,7 +116,7 @@ namespace Tests
             Assert.False(pageLeft);
             Assert.True(belowBar);
             Assert.IsType<MenuHandler>(cef.MenuHandler);
-            Assert.IsType<CefAlertDialogHandler>(cef.DialogHandler);
+            Assert.IsType<CefAlertDialogHandler>(cef.JsDialogHandler);
 
             // What a right click would show: the page's items, all taken out by the handler.
             MenuModel model = new MenuModel();

@@ -165,7 +165,7 @@ namespace MyTitlebar
         }
     }
 
-    public class CefAlertDialogHandler : CefSharp.IDialogHandler
+    public class CefAlertDialogHandler : CefSharp.IJsDialogHandler, CefSharp.IDialogHandler
     {
         public bool OnJSDialog(CefSharp.IWebBrowser browserControl, CefSharp.IBrowser browser,
             string originUrl, CefSharp.CefJsDialogType dialogType, string messageText,

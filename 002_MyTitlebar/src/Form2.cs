@@ -52,7 +52,7 @@ namespace MyTitlebar
             {
                 Dock = DockStyle.Fill,
                 MenuHandler = new MenuHandler(),
-                DialogHandler = new CefAlertDialogHandler()
+                JsDialogHandler = new CefAlertDialogHandler()
             };
             Controls.Remove(wb);
             wb.Dispose();

@@ -32,7 +32,7 @@ namespace CefSharp.WinForms
         public BrowserSettings BrowserSettings { get; set; }
         public IKeyboardHandler KeyboardHandler { get; set; }
         public IContextMenuHandler MenuHandler { get; set; }
-        public IDialogHandler DialogHandler { get; set; }
+        public IJsDialogHandler JsDialogHandler { get; set; }
 
         public IBrowser GetBrowser()
         {

@@ -97,12 +97,16 @@ namespace CefSharp
         bool RunContextMenu(IWebBrowser browserControl, IBrowser browser, IFrame frame, IContextMenuParams parameters, IMenuModel model, IRunContextMenuCallback callback);
     }
 
-    public interface IDialogHandler
+    public interface IJsDialogHandler
     {
         bool OnJSDialog(IWebBrowser browserControl, IBrowser browser, string originUrl, CefJsDialogType dialogType, string messageText, string defaultPromptText, IJsDialogCallback callback, ref bool suppressMessage);
         bool OnBeforeUnloadDialog(IWebBrowser browserControl, IBrowser browser, string messageText, bool isReload, IJsDialogCallback callback);
         void OnResetDialogState(IWebBrowser browserControl, IBrowser browser);
         void OnDialogDismissed(IWebBrowser browserControl, IBrowser browser);
+    }
+
+    public interface IDialogHandler
+    {
         bool OnFileDialog(IWebBrowser browserControl, IBrowser browser, CefFileDialogMode mode, string title, string defaultFilePath, List<string> acceptFilters, IFileDialogCallback callback);
     }
 }
