@@ -625,10 +625,11 @@ namespace MyTitlebar
                         int attrCount = ReadU16(data, off + 28);
                         for (int k = 0; k < attrCount; k++)
                         {
-                            // Attribute records start attrStart bytes after the chunk start and
-                            // are attrSize bytes apart. For example, attrStart 20 and attrSize 20
-                            // put the third attribute (k = 2) at off + 60.
-                            int a = off + attrStart + k * attrSize;
+                            // Attribute records start attrStart bytes after the element data,
+                            // which follows the 16-byte node header, and are attrSize bytes apart.
+                            // For example, attrStart 20 and attrSize 20 put the third attribute
+                            // (k = 2) at off + 76.
+                            int a = off + 16 + attrStart + k * attrSize;
                             int attrNameIdx = ReadU32(data, a + 4);
                             // The value type byte is read directly from the array, so it needs its
                             // own bounds check. ReadU32 already returns 0 when it is out of range.
@@ -661,9 +662,9 @@ namespace MyTitlebar
                 int total = ReadU32(data, off + 8);
                 int flags = ReadU32(data, off + 16);
                 int strStart = ReadU32(data, off + 20);
-                // Flag bit 0x0100 clear selects the one-byte-length UTF-8 branch of ReadString.
-                // When it is set, strings use two-byte lengths and UTF-16.
-                bool utf8 = (flags & 0x0100) == 0;
+                // Flag bit 0x0100 set selects the UTF-8 branch of ReadString. When it is clear,
+                // strings use two-byte lengths and UTF-16.
+                bool utf8 = (flags & 0x0100) != 0;
                 int offs = off + 28;
                 // total comes from the data itself. If the offset table runs past the array,
                 // ReadU32 yields 0 and the string at strStart is added again, so the list keeps
@@ -686,6 +687,11 @@ namespace MyTitlebar
                 int p = off + 1;
                 // With the high bit set, the length spans two bytes: the low 7 bits of the first
                 // byte are the high part. For example, 0x81 0x05 gives (0x01 << 8) | 0x05 = 261.
+                if ((len & 0x80) != 0) { len = ((len & 0x7F) << 8) | (p < data.Length ? data[p] : 0); p++; }
+                // That was the length in characters; the length in bytes follows in the same form
+                // and gives the span.
+                len = p < data.Length ? data[p] : 0;
+                p++;
                 if ((len & 0x80) != 0) { len = ((len & 0x7F) << 8) | (p < data.Length ? data[p] : 0); p++; }
                 // Lengths are clamped to the bytes that remain, so a corrupt length returns a
                 // shortened string instead of throwing.
