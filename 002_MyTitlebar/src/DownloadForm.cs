@@ -603,8 +603,9 @@ namespace MyTitlebar
 
         private void OnCompleted(object sender, AsyncCompletedEventArgs e)
         {
-            // The window may already have been closed and the download reported as cancelled.
-            if (_ended) return;
+            // The window may already have been closed and the download reported as cancelled;
+            // the .part the transfer still held open then is removed now.
+            if (_ended) { CleanTmp(); return; }
             _ended = true;
 
             bool ok = false;
