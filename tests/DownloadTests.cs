@@ -209,6 +209,7 @@ namespace Tests
             Directory.CreateDirectory(Downloads);
             File.WriteAllLines(file, new[] { "Case\t/first.apk", "CASE\t/second.apk", "\t/nokey.apk", "" });
             typeof(DownloadHistory).GetField("_cache", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+            typeof(DownloadHistory).GetField("_loaded", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
             Assert.Equal("/first.apk", DownloadHistory.Get("case"));
             DownloadHistory.Put("New", "/new.apk");
             Assert.Equal(new[] { "Case\t/first.apk", "New\t/new.apk" }, File.ReadAllLines(file));

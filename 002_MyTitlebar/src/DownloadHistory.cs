@@ -13,6 +13,7 @@ namespace MyTitlebar
         /// Null until first used; created lazily under _lock by Get or Put.
         /// </summary>
         private static Dictionary<string, string> _cache;
+        private static bool _loaded;
         private static readonly object _lock = new object();
 
         private static string FilePath
@@ -29,8 +30,9 @@ namespace MyTitlebar
 
         private static void EnsureLoaded()
         {
-            if (_cache != null) return;
-            _cache = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            if (_loaded) return;
+            if (_cache == null) _cache = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            _loaded = true;
             try
             {
                 string fp = FilePath;
@@ -45,11 +47,13 @@ namespace MyTitlebar
                     if (tab <= 0) continue;
                     string k = line.Substring(0, tab).Trim();
                     string v = tab + 1 < line.Length ? line.Substring(tab + 1).Trim() : "";
-                    // Keys are case-insensitive and the first occurrence wins.
+                    // Keys are case-insensitive and the first occurrence wins; a key Put while
+                    // the file could not be read wins over the file.
                     if (k.Length > 0 && !_cache.ContainsKey(k)) _cache[k] = v;
                 }
             }
-            catch { }
+            // A failed read is tried again by the next Get or Put.
+            catch { _loaded = false; }
         }
 
         // 没有游戏名时用文件名做 key
@@ -84,8 +88,10 @@ namespace MyTitlebar
             {
                 EnsureLoaded();
                 // Rewrites the whole file on each Put; a write failure is ignored and the change
-                // stays only in memory.
+                // stays only in memory. So does a change made before the file could be read, which
+                // would otherwise overwrite the saved entries.
                 _cache[key] = path ?? "";
+                if (!_loaded) return;
                 try
                 {
                     List<string> lines = new List<string>();
