@@ -209,7 +209,7 @@ namespace FlashPlayer
             var flashVer = "32.0.0.171";
             try
             {
-                var ver = System.Diagnostics.FileVersionInfo.GetVersionInfo(flashPath);
+                var ver = FileVersionInfo.GetVersionInfo(flashPath);
                 if (ver != null && !string.IsNullOrEmpty(ver.FileVersion))
                 {
                     // Some files report their version with commas, such as "32,0,0,171"; the

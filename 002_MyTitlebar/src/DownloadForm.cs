@@ -9,7 +9,6 @@ using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using CefSharp.WinForms;
 
 namespace MyTitlebar
 {
@@ -573,7 +572,7 @@ namespace MyTitlebar
             if (e.TotalBytesToReceive > 0)
             {
                 progress.Marquee = false;
-                progress.Value = Math.Max(0, Math.Min(100, (int)e.ProgressPercentage));
+                progress.Value = Math.Max(0, Math.Min(100, e.ProgressPercentage));
                 pctLabel.Text = progress.Value + "%";
             }
             long now = _watch.ElapsedMilliseconds;

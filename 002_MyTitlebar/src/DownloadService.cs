@@ -1,8 +1,6 @@
 using System;
 using System.Drawing;
 using System.Net;
-using System.Net.Security;
-using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
 
 namespace MyTitlebar
