@@ -23,12 +23,12 @@ namespace MyTitlebar
         {
             // Null or blank URLs are dropped silently; only non-http(s) text is reported back to
             // the page.
-            string key = (url ?? "").Trim();
-            if (key.Length == 0) return;
-            if (!key.StartsWith("http://", StringComparison.OrdinalIgnoreCase) &&
-                !key.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+            string address = (url ?? "").Trim();
+            if (address.Length == 0) return;
+            if (!address.StartsWith("http://", StringComparison.OrdinalIgnoreCase) &&
+                !address.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
             {
-                NotifyPage(host, false, "下载地址无效: " + key, "");
+                NotifyPage(host, false, "下载地址无效: " + address, "");
                 return;
             }
 
@@ -41,7 +41,7 @@ namespace MyTitlebar
                 string landing = GetPageUrl(host);
 
                 // An empty key turns off the duplicate check and downloads straight away.
-                string dupKey = DownloadHistory.MakeKey(gameName, saveName, key);
+                string dupKey = DownloadHistory.MakeKey(gameName, saveName, address);
                 if (!string.IsNullOrEmpty(dupKey))
                 {
                     string existing = DownloadHistory.Get(dupKey);
@@ -70,7 +70,7 @@ namespace MyTitlebar
                     }
                 }
 
-                DownloadForm f = new DownloadForm(host, key, saveName, landing, dupKey);
+                DownloadForm f = new DownloadForm(host, address, saveName, landing, dupKey);
                 CenterOnOwner(f, owner);
                 f.Show(owner);
             };
