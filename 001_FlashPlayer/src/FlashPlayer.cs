@@ -111,9 +111,9 @@ namespace FlashPlayer
 
         public bool OnPreKeyEvent(IWebBrowser browserControl, CefSharp.IBrowser browser, KeyType type, int windowsKeyCode, int nativeKeyCode, CefEventFlags modifiers, bool isSystemKey, ref bool isKeyboardShortcut)
         {
-            // Windows virtual-key 0x7B is F12; only RawKeyDown is matched so one press toggles
-            // once, not again on the Char/KeyUp events.
-            if (type == KeyType.RawKeyDown && windowsKeyCode == 0x7B) // F12
+            // Keys values are the Windows virtual-key codes; only RawKeyDown is matched so one
+            // press toggles once, not again on the Char/KeyUp events.
+            if (type == KeyType.RawKeyDown && windowsKeyCode == (int)Keys.F12)
             {
                 toggleDevTools();
                 // Marking it a shortcut and returning true stops the page from also receiving the
