@@ -77,6 +77,7 @@ namespace Tests
             // No plug-in file beside the program: the version falls back.
             Assert.Equal("32.0.0.171", settings.CefCommandLineArgs["ppapi-flash-version"]);
             Assert.Equal("1", settings.CefCommandLineArgs["always-authorize-plugins"]);
+            Assert.Equal("1", settings.CefCommandLineArgs["no-proxy-server"]);
             Assert.Equal(1, Cef.GetGlobalRequestContext().GetPreference("profile.default_content_setting_values.plugins"));
         }
 

@@ -225,7 +225,7 @@ namespace FlashPlayer
             settings.CefCommandLineArgs.Add("always-authorize-plugins", "1");
             settings.CefCommandLineArgs.Add("allow-outdated-plugins", "1");
             settings.CefCommandLineArgs.Add("proxy-auto-detect", "0");
-            settings.CefCommandLineArgs.Add("no-proxy-serve", "1");
+            settings.CefCommandLineArgs.Add("no-proxy-server", "1");
 
             // Cef.Initialize must run before any browser is created, so it precedes constructing
             // the form.
